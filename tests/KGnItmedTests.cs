@@ -89,7 +89,7 @@ namespace KGnItmedBD.Tests
         public void AsignaEmpresa()
         {
             Conectar().AsignaEmpresa(new object[] { "EMP9" });
-            Assert.True(servidor.Registro("AsignaEmpresa usuario=ana empresa=EMP9"));
+            Assert.True(servidor.Registro("AsignaEmpresa EMP9 usuario=ana"));
         }
 
         [Fact]

@@ -127,8 +127,8 @@ namespace KGnItmedServer
 
         public void AsignaEmpresa(object[] pDataIN)
         {
+            Sesion("AsignaEmpresa " + pDataIN[0]);
             empresa = Convert.ToString(pDataIN[0]);
-            Sesion("AsignaEmpresa");
         }
 
         public int EjecutarSQL(object[] pDataIN, out object[] pDataOUT, out string pStError)
