@@ -61,13 +61,25 @@ namespace KGnItmedBD
                 throw new COMException(g_Txterror);
         }
         /// <summary>
-        /// Replaces the channel each time it is called. The previous channel is not closed here.
+        /// Replaces the channel each time it is called. The previous channel is closed here, or
+        /// aborted when it cannot be closed, as after a communication failure.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
             g_valueA = valueA;
             g_valueB = valueB;
             var wrapper = new ServiceWrapper<ServiceReference.IKGnItmedWCF>(valueA, valueB);
+            if (com != null)
+            {
+                try
+                {
+                    ((IClientChannel)com).Close();
+                }
+                catch (System.Exception)
+                {
+                    ((IClientChannel)com).Abort();
+                }
+            }
             com = wrapper.Channel;
         }
         /// <summary>
@@ -557,8 +569,8 @@ namespace KGnItmedBD
         {
         }
         /// <summary>
-        /// A faulted WCF channel throws if closed, so it is aborted instead. Only the latest
-        /// channel is released.
+        /// A faulted WCF channel throws if closed, so it is aborted instead. Earlier channels were
+        /// already released by Set_Appserver.
         /// </summary>
         public void Dispose()
         {
