@@ -40,8 +40,8 @@ namespace KGnItmedBD
         /// <summary>
         /// The two endpoint arguments, kept so InicializaServer can rebuild the channel with them.
         /// </summary>
-        private string g_valueA;
-        private string g_valueB;
+        private string g_host;
+        private string g_port;
 
         public KGnItmed()
         {
@@ -55,7 +55,7 @@ namespace KGnItmedBD
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
             int result = ProgramLogin(g_data_in, out g_data_out, out g_Txterror);
             if (result == 1)
                 throw new COMException(g_Txterror);
@@ -64,11 +64,11 @@ namespace KGnItmedBD
         /// Replaces the channel each time it is called. The previous channel is closed here, or
         /// aborted when it cannot be closed, as after a communication failure.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
-            var wrapper = new ServiceWrapper<ServiceReference.IKGnItmedWCF>(valueA, valueB);
+            g_host = host;
+            g_port = port;
+            var wrapper = new ServiceWrapper<ServiceReference.IKGnItmedWCF>(host, port);
             if (com != null)
             {
                 try
